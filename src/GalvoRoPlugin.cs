@@ -72,13 +72,13 @@ public sealed class GalvoRoPlugin : BasePlugin, IPluginConfig<SentinelConfig>
         _client.DefaultRequestHeaders.Add("Authorization", "Bearer " + Config.CollectorKey);
 
         _core = new CollectorCore(
-            serverType: "cs2",
-            pluginVersion: Version,
+            platform: "cs2",
+            version: Version,
             http: SendAsync,
-            maxBatch: Math.Clamp(Config.MaxBatchEvents, 1, 5000),
-            maxQueued: Math.Clamp(Config.MaxQueuedEvents, 100, 1_000_000),
+            maxBatchEvents: Math.Clamp(Config.MaxBatchEvents, 1, 5000),
+            maxQueuedEvents: Math.Clamp(Config.MaxQueuedEvents, 100, 1_000_000),
             ledgerStore: new FileLedger(Path.Combine(ModuleDirectory, "commands.json")),
-            log: m => Logger.LogCollector(m));
+            warn: m => Logger.LogCollector(m));
 
         // Bans are loaded before the authorization listener is registered, so the first connect
         // check already sees them.
