@@ -31,7 +31,7 @@ app.MapPost("/collector/telemetry/batches", async (HttpRequest request) =>
 {
     var batch = await ReadAsync(request);
     if (batch?["schema_version"]?.ToJsonString() != "1"
-        || batch["batch_id"] is not JsonValue { } batchId || batchId.GetValueKind() != JsonValueKind.String
+        || batch["batch_id"] is not JsonValue batchId || batchId.GetValueKind() != JsonValueKind.String
         || batch["events"] is not JsonArray events)
     {
         return Error(400, "INVALID_BATCH");
