@@ -25,7 +25,7 @@ public static class Game
     private static readonly List<(BasePlugin Plugin, Type Event, Func<GameEvent, HookResult> Handler)> Handlers = new();
     private static int _nextUserId = 1;
 
-    /// <summary>The timers still running, killed ones leave at the next frame.</summary>
+    /// <summary>The running timers; killed ones leave at the next frame.</summary>
     public static List<Timer> Timers { get; } = new();
     public static List<CCSPlayerController> Players { get; } = new();
     /// <summary>Every console command executed, oldest first.</summary>
