@@ -173,8 +173,23 @@ public sealed partial class CollectorCore
 
         // The request runs outside the lock so enqueuing is never blocked by network time.
         // _sending keeps other flushes out meanwhile.
-        var response = await _http("POST", "/collector/telemetry/batches", JsonSerializer.Serialize(payload, Json))
-            .ConfigureAwait(false);
+        Response response;
+        try
+        {
+            response = await _http("POST", "/collector/telemetry/batches", JsonSerializer.Serialize(payload, Json))
+                .ConfigureAwait(false);
+        }
+        catch
+        {
+            // Cleared here too so a throwing send cannot block all future flushes. The batch stays
+            // in flight for the next call.
+            lock (_lock)
+            {
+                _sending = false;
+            }
+
+            throw;
+        }
 
         lock (_lock)
         {

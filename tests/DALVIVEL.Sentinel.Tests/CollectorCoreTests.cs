@@ -20,6 +20,7 @@ public class CollectorCoreTests
         {
             _requests.Add((method, path, body is null ? null : JsonNode.Parse(body)));
             var status = _statuses.Count > 0 ? _statuses.Dequeue() : 200;
+            if (status < 0) throw new IOException("transport down");
             return Task.FromResult(new CollectorCore.Response(status, method == "GET" ? _commands : """{"error":{"code":"X"}}"""));
         }
     }
@@ -41,20 +42,22 @@ public class CollectorCoreTests
         var core = Core(maxBatch: 2);
         EnqueueThree(core);
 
+        _statuses.Enqueue(-1);
         _statuses.Enqueue(503);
         _statuses.Enqueue(400);
+        await Assert.ThrowsAsync<IOException>(() => core.FlushAsync(DateTime.UtcNow)); // the transport throws
         await core.FlushAsync(DateTime.UtcNow); // 503: held for a retry
         await core.FlushAsync(DateTime.UtcNow); // still in backoff: nothing is sent
-        Assert.Single(_requests);
+        Assert.Equal(2, _requests.Count);
         await core.FlushAsync(DateTime.UtcNow.AddMinutes(2)); // the same batch again, now rejected
         await core.FlushAsync(DateTime.UtcNow.AddMinutes(2)); // the next batch
 
         var batches = _requests.Select(r => r.Body!).ToList();
-        Assert.Equal(3, batches.Count);
-        Assert.Equal(batches[0].ToJsonString(), batches[1].ToJsonString());
+        Assert.Equal(4, batches.Count);
+        Assert.Single(batches.Take(3).Select(b => b.ToJsonString()).Distinct());
         Assert.Equal(new[] { 0, 1 }, Numbers(batches[0]));
-        Assert.Equal(new[] { 2 }, Numbers(batches[2]));
-        Assert.Equal(2, (long)batches[2]["collector"]!["sequence_number"]!);
+        Assert.Equal(new[] { 2 }, Numbers(batches[3]));
+        Assert.Equal(2, (long)batches[3]["collector"]!["sequence_number"]!);
         Assert.Contains(_warnings, w => w.StartsWith("Telemetry send failed (HTTP 503)"));
         Assert.Contains("Telemetry batch rejected (HTTP 400): X", _warnings);
     }
