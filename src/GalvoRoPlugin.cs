@@ -115,11 +115,10 @@ public sealed class GalvoRoPlugin : BasePlugin, IPluginConfig<SentinelConfig>
 
         RegisterListener<Listeners.OnClientAuthorized>(OnClientAuthorized);
 
-        // With the default 16 Hz the timer fires every 0.0625 s. The rate is clamped to 1..64 Hz.
-        var aimInterval = 1f / Math.Clamp(Config.AimSampleHz, 1f, 64f);
         // The lambdas capture this non-null local rather than the nullable field.
         var core = _core;
-        _timers.Add(AddTimer(aimInterval, SampleAim, TimerFlags.REPEAT));
+        // With the default 16 Hz the timer fires every 0.0625 s. The rate is clamped to 1..64 Hz.
+        _timers.Add(AddTimer(1f / Math.Clamp(Config.AimSampleHz, 1f, 64f), SampleAim, TimerFlags.REPEAT));
         _timers.Add(AddTimer(1f / Math.Clamp(Config.MovementSampleHz, 1f, 16f),
             SampleMovement, TimerFlags.REPEAT));
         _timers.Add(AddTimer(Config.FlushIntervalSeconds,
